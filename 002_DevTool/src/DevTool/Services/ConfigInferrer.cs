@@ -498,6 +498,53 @@ public static partial class ConfigInferrer
     //  Dates
     // ---------------------------------------------------------------------------------------------------
 
+    /// <summary>
+    /// Writes the first DateFormats entry that reads every value under the mapped date columns to
+    /// DateFormat. A value that only one of a month-first and a day-first format reads rules the other
+    /// out; where both read every value, the choice is ambiguous and reported so.
+    /// </summary>
+    private static void InferDateFormat(List<string[]> rows, bool hasHeader, Dictionary<string, int> dateIndexes,
+        JObject config, List<Issue> issues)
+    {
+        var values = rows.Skip(hasHeader ? 1 : 0)
+            .SelectMany(r => dateIndexes.Values.Select(c => r[c].Trim()))
+            .Where(v => v.Length > 0).Distinct().ToList();
+        if (values.Count == 0)
+        {
+            issues.Add(new Issue(IssueSeverity.Warning, null, "DateFormat",
+                message: "No date column with values was found, so the date format was not inferred. Set DateFormat by hand."));
+            return;
+        }
+
+        var formats = DateFormats.Where(f => values.All(v => Parses(v, f))).ToList();
+        if (formats.Count == 0)
+        {
+            var closest = DateFormats.MaxBy(f => values.Count(v => Parses(v, f)))!;
+            var unread = values.First(v => !Parses(v, closest));
+            issues.Add(new Issue(IssueSeverity.Warning, null, "DateFormat", unread,
+                $"No supported date format reads every date (for example '{unread}'). Set DateFormat by hand."));
+            return;
+        }
+
+        var format = formats[0];
+        config["DateFormat"] = format;
+        var monthFirst = formats.FirstOrDefault(MonthFirstFormats.Contains);
+        var dayFirst = formats.FirstOrDefault(DayFirstFormats.Contains);
+        if (monthFirst is not null && dayFirst is not null)
+        {
+            issues.Add(new Issue(IssueSeverity.Warning, null, "DateFormat", format,
+                $"Every date reads both month first ({monthFirst}) and day first ({dayFirst}), for example '{values[0]}'. " +
+                $"{format} is used; check it against a date whose day is above 12."));
+            return;
+        }
+
+        var others = MonthFirstFormats.Contains(format) ? DayFirstFormats : DayFirstFormats.Contains(format) ? MonthFirstFormats : [];
+        var decider = values.FirstOrDefault(v => others.Length > 0 && others.All(f => !Parses(v, f)));
+        issues.Add(new Issue(IssueSeverity.Info, null, "DateFormat", format,
+            $"DateFormat is {format}: it reads all {values.Count} dates" +
+            (decider is null ? "." : $", and '{decider}' can only be read {(MonthFirstFormats.Contains(format) ? "month" : "day")} first.")));
+    }
+
     private static bool Parses(string value, string format) =>
         DateTime.TryParseExact(value, format, CultureInfo.InvariantCulture, DateTimeStyles.None, out _);
 

@@ -10,7 +10,14 @@ namespace DevTool.Services
         int? Line,
         string Field,
         string Value,
-        string Message);
+        string Message)
+    {
+        /// <summary>A finding about no particular value.</summary>
+        public Issue(IssueSeverity severity, int? line, string field, string message)
+            : this(severity, line, field, null, message)
+        {
+        }
+    }
 
     /// <summary>One expense charge, identified by key, with its amount.</summary>
     public record ExpensePreview(string Key, decimal Amount);

@@ -24,24 +24,24 @@ public record FileCoverage (
         var hasDuplicates = RepeatedItems(items).Any();
         return new(
             Expenses: lines.Any(l => l.IsExpenseLine || l.ColumnExpenses.Count > 0)
-                        ? CoverageStatus.Covered
-                        : CoverageStatus.Missing,
+                        ? CoverageStatus.Found
+                        : CoverageStatus.NotFound,
             Multiples: hasDuplicates
                         ? CoverageStatus.CheckByHand
                         : items.Any(l => l.Quantity > 1)
-                            ? CoverageStatus.Covered
-                            : CoverageStatus.Missing,
+                            ? CoverageStatus.Found
+                            : CoverageStatus.NotFound,
             Returns: items.Any(l => l.Quantity < 0)
-                        ? CoverageStatus.Covered
-                        : CoverageStatus.Missing,
+                        ? CoverageStatus.Found
+                        : CoverageStatus.NotFound,
             Weighted: lines.Any(l => l.IsWeighted)
-                        ? CoverageStatus.Covered
-                        : CoverageStatus.Assumed,
+                        ? CoverageStatus.Found
+                        : CoverageStatus.Optional,
             MultipleInvoices: lines
                 .Select(l => new { v = l.VendorIdentifier, i = l.InvoiceIdentifier })
                 .Distinct().Count() > 1
-                    ? CoverageStatus.Covered
-                    : CoverageStatus.Assumed,
+                    ? CoverageStatus.Found
+                    : CoverageStatus.Optional,
             Order: CoverageStatus.CheckByHand
         );
     }

@@ -6,7 +6,7 @@ using Integration.Services;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using static Integration.Services.EdiIntegrationService;
+using Integration.Services.EdiIntegrationService;
 
 namespace DevTool.Services
 {
@@ -541,7 +541,7 @@ namespace DevTool.Services
             public int PhysicalLine(int record) => RecordStarts.TryGetValue(record, out var line) ? line : record;
         }
 
-        private static ScanResult ScanFile(string content, EdiIntegrationService.EdiIntegrationConfiguration config, List<Issue> issues)
+        private static ScanResult ScanFile(string content, EdiIntegrationConfiguration config, List<Issue> issues)
         {
             var result = new ScanResult();
             var invoice = config.InvoiceConfiguration;
@@ -773,7 +773,7 @@ namespace DevTool.Services
 
         private static void ScanRow(
             CsvReader csv,
-            EdiIntegrationService.EdiIntegrationConfiguration config,
+            EdiIntegrationConfiguration config,
             EdiInvoiceConfiguration.ColumnIndexMapping map,
             int line,
             Dictionary<(string Vendor, string Invoice), FirstLine> firstLines,

@@ -10,5 +10,5 @@ public record ValidationReport(IReadOnlyList<Issue> Issues, IReadOnlyList<Invoic
     /// <summary>
     /// Only Error issues fail; warnings and an empty list pass.
     /// </summary>
-    public bool Passed => Issues.All(i => i.Severity != Severity.Error);
+    public bool Passed => Issues.All(i => i.Severity != IssueSeverity.Error);
 }

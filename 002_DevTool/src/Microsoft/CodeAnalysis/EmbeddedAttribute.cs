@@ -3,4 +3,4 @@ namespace Microsoft.CodeAnalysis;
 /// <summary>
 /// It is sealed with no members, and its namespace and name together identify it.
 /// </summary>
-sealed class EmbeddedAttribute : System.Attribute;
+sealed partial class EmbeddedAttribute : System.Attribute;

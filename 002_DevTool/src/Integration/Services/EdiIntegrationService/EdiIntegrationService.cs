@@ -1,7 +1,3 @@
-using Generic.Edi;
-using Generic.Edi.Enumerations;
-using Integration.Services.EdiIntegrationService.Reading.InvoiceReading;
-using Integration.Services.EdiIntegrationService.Reading.PoReading;
 using Newtonsoft.Json;
 
 namespace Integration.Services.EdiIntegrationService;
