@@ -17,7 +17,7 @@ internal sealed class PhotinoWebViewManager : WebViewManager
 {
     private const string HostPage = "index.html";
     private const string BridgePath = "/_photino/messages";
-    private const string IconPath = "/_photino/icon";
+    private const string IconPath = "/favicon.ico";
     private const string BlazorScript = "<script src=\"_framework/blazor.webview.js\"";
 
     /// <summary>What a native web view injects into the page: window.external over the socket.</summary>
