@@ -146,6 +146,8 @@ internal sealed class PhotinoWebViewManager : WebViewManager
     private async Task RelayAsync(HttpListenerContext context, CancellationToken stop)
     {
         var socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
+        // Like a window's web view, the stand-in shows one page: a page opened later takes over.
+        _socket?.Abort();
         _socket = socket;
         var buffer = new byte[16 * 1024];
         var message = new MemoryStream();

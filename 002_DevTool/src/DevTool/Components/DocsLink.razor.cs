@@ -10,13 +10,12 @@ public class DocsLink : ComponentBase
 
     [Inject] private IExternalLinks Links { get; set; } = null!;
 
-    private void Open() => Links.Open("https://docs.example/generic-invoice/home");
+    private void Open() => Links.Open(ExternalLinks.SpecUrl);
 
     protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
     {
         __builder.OpenElement(0, "a");
-        // This href and the address in Open must stay identical.
-        __builder.AddAttribute(1, "href", "https://docs.example/generic-invoice/home");
+        __builder.AddAttribute(1, "href", ExternalLinks.SpecUrl);
         __builder.AddAttribute(2, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Open));
         // Default navigation is suppressed so the app view stays where it is. Open hands the
         // address to IExternalLinks instead.

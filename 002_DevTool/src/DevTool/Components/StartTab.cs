@@ -43,7 +43,7 @@ public class StartTab : ComponentBase
         __builder.OpenElement(14, "button");
         __builder.AddAttribute(15, "class", "primary");
         __builder.AddAttribute(16, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this,
-            () => Links.Open("https://developer.contoso.example/generic-invoice/home")));
+            () => Links.Open(ExternalLinks.SpecUrl)));
         __builder.AddContent(17, "Open the specification");
         __builder.CloseElement();
         __builder.CloseElement();

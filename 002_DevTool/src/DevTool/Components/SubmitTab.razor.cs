@@ -305,9 +305,7 @@ public class SubmitTab : TabBase
                 builder.AddMarkupContent(128, "<dt>To</dt>");
                 builder.OpenElement(129, "dd");
                 builder.AddAttribute(130, "id", "email-to");
-                // The same address literal also appears in the Copy address handler and the saved
-                // banner, so change all three together.
-                builder.AddContent(131, "integrationsdev@fabrikamsoft.example");
+                builder.AddContent(131, Submission.ToAddress);
                 builder.CloseElement();
                 builder.AddMarkupContent(132, "\r\n            ");
                 builder.AddMarkupContent(133, "<dt>Subject</dt>");
@@ -330,7 +328,7 @@ public class SubmitTab : TabBase
                 builder.OpenElement(145, "button");
                 // Disabled while Busy is true.
                 builder.AddAttribute(146, "disabled", Busy);
-                builder.AddAttribute(147, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Copy("integrationsdev@fabrikamsoft.example", AddressLabel)));
+                builder.AddAttribute(147, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Copy(Submission.ToAddress, AddressLabel)));
                 builder.AddContent(148, "Copy address");
                 builder.CloseElement();
                 builder.AddMarkupContent(149, "\r\n            ");
@@ -404,7 +402,7 @@ public class SubmitTab : TabBase
             builder.AddMarkupContent(190, "\r\n        ");
             builder.OpenElement(191, "span");
             builder.AddContent(192, "Send the email to ");
-            builder.AddContent(193, "integrationsdev@fabrikamsoft.example");
+            builder.AddContent(193, Submission.ToAddress);
             builder.AddContent(194, " with this zip attached.");
             builder.CloseElement();
             builder.CloseElement();

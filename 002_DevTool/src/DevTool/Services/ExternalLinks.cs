@@ -38,7 +38,7 @@ public class ExternalLinks : IExternalLinks
         var recipient = q < 0 ? remainder : remainder[..q];
         try
         {
-            if (!string.Equals(Uri.UnescapeDataString(recipient), "integrationsdev@obdaro.com",
+            if (!string.Equals(Uri.UnescapeDataString(recipient), Submission.ToAddress,
                     StringComparison.OrdinalIgnoreCase))
                 return false;
         }
