@@ -103,6 +103,37 @@ public class JobTests : ToolContext
     }
 
     [Fact]
+    public void Build_config_refuses_json_that_is_not_a_configuration_and_edits_the_expenses()
+    {
+        var app = Open(AppTabs.BuildConfig);
+        app.Find("textarea:not([readonly])").Input("[1, 2]");
+        Click(app, "button", "Load pasted JSON");
+        Assert.Equal("That is not a usable configuration: The configuration must be a JSON object.", app.Find(".banner.fail").TextContent);
+
+        app.Find("input[type=checkbox][checked]").Change(false);
+        Assert.Contains("\"HasHeader\": false", app.Find("textarea[readonly]").TextContent);
+        Assert.Contains("\"IndexMapping\": {", app.Find("textarea[readonly]").TextContent);
+        Click(app, "button", "Add");
+        app.FindAll("input[placeholder='item code']").Last().Input("DEPOSIT");
+        app.FindAll("input[list=expense-names]").Last().Input("Fee");
+        Assert.Contains("\"DEPOSIT\": \"Fee\"", app.Find("textarea[readonly]").TextContent);
+
+        var edit = app.FindAll("label.check input").First(i => i.ParentElement!.TextContent.Contains("Edit JSON directly"));
+        edit.Change(true);
+        app.FindAll("textarea").Last().Input("{ \"Version\": \"x\" }");
+        Click(app, "button", "Apply");
+        Assert.StartsWith("The configuration has a value of the wrong type", app.FindAll(".banner.fail").Last().TextContent);
+        Click(app, "button", "Cancel");
+        Assert.Contains("\"DEPOSIT\": \"Fee\"", app.Find("textarea[readonly]").TextContent);
+
+        // A sample too large to check on every change waits for Validate now.
+        Upload(app, 0, StarterFiles.SampleCsv + string.Concat(Enumerable.Repeat(StarterFiles.SampleCsv[StarterFiles.SampleCsv.IndexOf('\n')..], 8000)), "large.csv");
+        app.WaitForAssertion(() => Assert.Contains("The file is large", app.Find("main").TextContent));
+        Click(app, "button", "Validate now");
+        Assert.Contains("Invoices", app.Find("main").TextContent);
+    }
+
+    [Fact]
     public void Starter_files_follow_the_key_and_are_saved_to_a_folder_asking_before_overwriting()
     {
         var app = Open(AppTabs.StarterFiles);
