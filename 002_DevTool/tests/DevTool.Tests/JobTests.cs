@@ -126,6 +126,11 @@ public class JobTests : ToolContext
         Click(app, "button", "Cancel");
         Assert.Contains("\"DEPOSIT\": \"Fee\"", app.Find("textarea[readonly]").TextContent);
 
+        Upload(app, 1, StarterFiles.StandardConfigurationJson("file-v1", "File"), "file.json");
+        app.WaitForAssertion(() => Assert.Equal(("file-v1", "file.json"), (State.Form.Key, State.BuildJsonFileName)));
+        Click(app, "button", "Use the standard configuration");
+        Assert.Equal(("standard-v1", null), (State.Form.Key, State.BuildJsonFileName));
+
         // A sample too large to check on every change waits for Validate now.
         Upload(app, 0, StarterFiles.SampleCsv + string.Concat(Enumerable.Repeat(StarterFiles.SampleCsv[StarterFiles.SampleCsv.IndexOf('\n')..], 8000)), "large.csv");
         app.WaitForAssertion(() => Assert.Contains("The file is large", app.Find("main").TextContent));
@@ -141,6 +146,8 @@ public class JobTests : ToolContext
         Assert.Contains("\"Key\": \"acme-v1\"", app.FindAll("textarea")[0].TextContent);
         Click(app, "button", "Copy");
         Assert.Equal("JSON copied to the clipboard.", app.Find(".banner.info").TextContent);
+        app.FindAll("button").Last(b => b.TextContent == "Copy").Click();
+        Assert.Equal("Sample CSV copied to the clipboard.", app.Find(".banner.info").TextContent);
 
         Answer(_folder, _folder);
         Click(app, "button", "Save starter files…");
