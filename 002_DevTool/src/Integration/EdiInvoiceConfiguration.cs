@@ -48,7 +48,7 @@ public class EdiInvoiceConfiguration
     /// <summary>Header names. A field that is left out takes its standard name; null maps no column.</summary>
     public class ColumnNameMapping
     {
-        public string? VendorIdentifier { get; set; } = "Vendor";
+        public string? VendorIdentifier { get; set; }
         public string InvoiceIdentifier { get; set; } = "InvoiceNumber";
         public string? InvoiceDate { get; set; } = "InvoiceDate";
         public string? InvoiceDueDate { get; set; } = "InvoiceDueDate";

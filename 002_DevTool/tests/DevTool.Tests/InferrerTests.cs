@@ -29,6 +29,17 @@ public class InferrerTests
     }
 
     [Fact]
+    public void A_file_without_a_vendor_column_gets_a_configuration_that_passes_under_its_name()
+    {
+        var result = ConfigInferrer.Infer("Invoice,Date,Store,Item,Description,Qty,Price\n" +
+                                          "B-10,2026-05-01,12,APL,Apples,2,3.50\nB-10,2026-05-01,12,PEA,Pears,1,4.00\n");
+
+        Assert.Null(Invoice(result)["NameMapping"]!["VendorIdentifier"]);
+        Assert.True(result.Validation.Passed);
+        Assert.Equal((string)JObject.Parse(result.ConfigJson)["Name"]!, result.Validation.Invoices.Single().Vendor);
+    }
+
+    [Fact]
     public void A_file_without_a_header_gets_an_index_mapping_with_what_it_can_tell()
     {
         var result = ConfigInferrer.Infer("A1,25/04/2026,S1,X1,Apples,2,1.50\nA2,05/06/2026,S1,X2,Pears,3,2.25\n");
