@@ -21,10 +21,10 @@ internal sealed class PhotinoWebViewManager : WebViewManager
     private const string BlazorScript = "<script src=\"_framework/blazor.webview.js\"";
 
     /// <summary>What a native web view injects into the page: window.external over the socket.</summary>
-    private const string BridgeScript = """
+    private const string BridgeScript = $$"""
         <script>
         (() => {
-            const socket = new WebSocket(location.origin.replace(/^http/, "ws") + "/_photino/messages");
+            const socket = new WebSocket(location.origin.replace(/^http/, "ws") + "{{BridgePath}}");
             const waiting = [], receivers = [];
             socket.onopen = () => waiting.splice(0).forEach(message => socket.send(message));
             socket.onmessage = event => receivers.forEach(receive => receive(event.data));
