@@ -57,6 +57,18 @@ public class InferrerTests
     }
 
     [Theory]
+    [InlineData("December invoices\nInvoice,Date,Store,Item\n")]
+    [InlineData("Invoice,Date,Store,Item,\n")]
+    public void A_first_line_of_another_width_leaves_the_data_rows_in(string firstLines)
+    {
+        var result = ConfigInferrer.Infer(firstLines + "A1,05.01.2026,S1,X1\nA2,06.01.2026,S1,X2\n");
+
+        var invoice = Invoice(result);
+        Assert.True((bool)invoice["HasHeader"]!);
+        Assert.Equal(("Invoice", "dd.MM.yyyy"), ((string)invoice["NameMapping"]!["InvoiceIdentifier"]!, (string)invoice["DateFormat"]!));
+    }
+
+    [Theory]
     [InlineData("Invoice,Date,Item\n1,03/04/2026,A\n2,05/06/2026,B\n", IssueSeverity.Warning, "MM/dd/yyyy", "both month first (MM/dd/yyyy) and day first (dd/MM/yyyy)")]
     [InlineData("Invoice,Date,Item\n1,2026-01-05,A\n2,20260106,B\n", IssueSeverity.Warning, "yyyy-MM-dd", "No supported date format reads every date (for example '20260106')")]
     [InlineData("Invoice,Item,Qty\n1,A,2\n2,B,3\n", IssueSeverity.Warning, "yyyy-MM-dd", "No date column with values was found")]

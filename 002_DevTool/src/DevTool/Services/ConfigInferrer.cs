@@ -94,11 +94,13 @@ public static partial class ConfigInferrer
             return new InferenceResult(string.Empty, issues, null);
 
         var all = ReadRows(fileContent, delimiter) ?? [];
-        // Rows whose field count differs from the first row are dropped. Header detection and both
-        // mappers then index any column below width without bounds checks. If the first row alone
-        // has an odd width, most rows are lost.
-        var width = all.Count > 0 ? all[0].Length : 0;
-        var rows = all.Where(r => r.Length == width).ToList();
+        // The width is the most common field count (on equal counts, the one seen first), so a title
+        // line or a header with a trailing delimiter does not decide it. Rows that are shorter, or
+        // longer with anything but blank cells past the width, are dropped; the rest are cut to the
+        // width. Header detection and both mappers then index any column below width without bounds checks.
+        var width = all.Count > 0 ? all.GroupBy(r => r.Length).MaxBy(g => g.Count())!.Key : 0;
+        var rows = all.Where(r => r.Length >= width && r.Skip(width).All(string.IsNullOrWhiteSpace))
+            .Select(r => r[..width]).ToList();
 
         var hasHeader = DetectHeader(rows, issues);
 

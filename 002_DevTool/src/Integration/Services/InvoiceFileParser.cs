@@ -555,7 +555,8 @@ public static class InvoiceFileParser
         string timeZoneId)
     {
         // Take the date only by default. Time (if it exists) will be figured out by TimeZone switch if existing
-        DateTime dateTime = DateTime.Now.Date;
+        // Unspecified kind, so a time zone switch reads the default as a wall-clock date in that zone
+        DateTime dateTime = DateTime.SpecifyKind(DateTime.Now.Date, DateTimeKind.Unspecified);
         if (index is { } columnIndex)
         {
             string timeZoneString = csv.GetField(columnIndex);
