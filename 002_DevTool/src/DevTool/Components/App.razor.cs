@@ -108,23 +108,23 @@ public class App : ComponentBase, IDisposable
         // An ActiveTab matching no case leaves main empty.
         switch (State.ActiveTab)
         {
-            case "Start here":
+            case AppTabs.Start:
                 builder.OpenComponent<StartTab>(31);
                 builder.CloseComponent();
                 break;
-            case "Validate":
+            case AppTabs.Validate:
                 builder.OpenComponent<ValidateTab>(32);
                 builder.CloseComponent();
                 break;
-            case "Build config":
+            case AppTabs.BuildConfig:
                 builder.OpenComponent<BuildConfigTab>(33);
                 builder.CloseComponent();
                 break;
-            case "Starter files":
+            case AppTabs.StarterFiles:
                 builder.OpenComponent<StarterTab>(34);
                 builder.CloseComponent();
                 break;
-            case "Submit for certification":
+            case AppTabs.Submit:
                 builder.OpenComponent<SubmitTab>(35);
                 builder.CloseComponent();
                 break;

@@ -238,7 +238,7 @@ public partial class BuildConfigTab : TabBase
         // The JSON comes from this tab, not a file, so no configuration file name carries over.
         State.ConfigFileName = null;
         State.SetReport(null);
-        State.ActiveTab = "Validate";
+        State.ActiveTab = AppTabs.Validate;
         return Task.CompletedTask;
     });
 }

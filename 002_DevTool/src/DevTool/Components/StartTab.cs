@@ -15,8 +15,7 @@ public class StartTab : ComponentBase
     [Inject] AppState State { get; set; }
 
     /// <summary>
-    /// Stores the tab name exactly as given. The same names are repeated in several buttons below,
-    /// so renaming a tab means updating each call.
+    /// Stores the tab name exactly as given.
     /// </summary>
     private void Go(string tab) => State.ActiveTab = tab;
 
@@ -64,7 +63,7 @@ public class StartTab : ComponentBase
         __builder.AddMarkupContent(30, "<p>Use the standard layout. It comes with a sample file.</p>\r\n                    ");
         __builder.OpenElement(31, "button");
         __builder.AddAttribute(32, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this,
-            () => Go("Starter files")));
+            () => Go(AppTabs.StarterFiles)));
         __builder.AddContent(33, "Go to Starter files");
         __builder.CloseElement();
         __builder.CloseElement();
@@ -75,7 +74,7 @@ public class StartTab : ComponentBase
         __builder.AddMarkupContent(38, "<p>Load a sample file. The tool builds a configuration and a report.</p>\r\n                    ");
         __builder.OpenElement(39, "button");
         __builder.AddAttribute(40, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this,
-            () => Go("Build config")));
+            () => Go(AppTabs.BuildConfig)));
         __builder.AddContent(41, "Go to Build config");
         __builder.CloseElement();
         __builder.CloseElement();
@@ -110,13 +109,13 @@ public class StartTab : ComponentBase
         __builder.OpenElement(60, "button");
         __builder.AddAttribute(61, "class", "primary");
         __builder.AddAttribute(62, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this,
-            () => Go("Validate")));
+            () => Go(AppTabs.Validate)));
         __builder.AddContent(63, "Go to Validate");
         __builder.CloseElement();
         __builder.AddMarkupContent(64, "\r\n                ");
         __builder.OpenElement(65, "button");
         __builder.AddAttribute(66, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this,
-            () => Go("Build config")));
+            () => Go(AppTabs.BuildConfig)));
         __builder.AddContent(67, "Go to Build config");
         __builder.CloseElement();
         __builder.CloseElement();
@@ -174,7 +173,7 @@ public class StartTab : ComponentBase
                 __builder.OpenElement(91, "button");
                 __builder.AddAttribute(92, "class", "primary");
                 __builder.AddAttribute(93, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this,
-                    () => Go("Submit for certification")));
+                    () => Go(AppTabs.Submit)));
                 __builder.AddContent(94, "Submit for certification");
                 __builder.CloseElement();
             }

@@ -55,7 +55,7 @@ public class StarterTab : TabBase
         }
         // Only these two names are checked. If either exists, the write waits for the banner's
         // answer; a folder without them is written straight away.
-        if (File.Exists(Path.Combine(folder, "standard-v1.json")) || File.Exists(Path.Combine(folder, "sample-invoice.csv")))
+        if (File.Exists(Path.Combine(folder, StarterFiles.ConfigurationFileName)) || File.Exists(Path.Combine(folder, StarterFiles.SampleFileName)))
         {
             _confirmFolder = folder;
             return;

@@ -101,7 +101,7 @@ public class SubmitTab : TabBase
             builder.AddAttribute(9, "class", "row");
             builder.OpenElement(10, "button");
             builder.AddAttribute(11, "class", "primary");
-            builder.AddAttribute(12, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => State.ActiveTab = "Validate"));
+            builder.AddAttribute(12, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => State.ActiveTab = AppTabs.Validate));
             builder.AddContent(13, "Go to Validate");
             builder.CloseElement();
             builder.CloseElement();

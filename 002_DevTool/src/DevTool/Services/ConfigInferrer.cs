@@ -10,7 +10,7 @@ namespace DevTool.Services;
 /// point for review, never a guaranteed fit: anything that could not be determined from the file is
 /// returned as an Issue.
 /// </summary>
-public static partial class ConfigInferrer
+public static class ConfigInferrer
 {
     /// <summary>The rows read for each candidate delimiter while detecting the delimiter.</summary>
     private const int SampleRecords = 50;

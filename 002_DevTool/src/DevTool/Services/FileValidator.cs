@@ -991,8 +991,6 @@ namespace DevTool.Services
             return point < 0 ? 0 : text.Substring(point + 1).TakeWhile(char.IsDigit).Count();
         }
 
-        private enum Number { Empty, Ok, Bad }
-
         private static void CheckDate(EdiInvoiceConfiguration config, string field, string? raw, bool required, int line, List<Issue> issues)
         {
             if (string.IsNullOrWhiteSpace(raw))

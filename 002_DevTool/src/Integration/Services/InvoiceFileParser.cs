@@ -11,9 +11,7 @@ using Microsoft.Extensions.Logging;
 namespace Integration.Services;
 
 /// <summary>
-/// Keeps only the first expense seen for each column index, across every call that shares the same
-/// seenColumns set. HashSet.Add returns false for a column already present. ToList runs the filter
-/// once, so the set is updated now and not again on each later enumeration.
+/// The importer's reader of a supplier's delimited invoice file: one ParsedInvoiceLine per line.
 /// </summary>
 public static class InvoiceFileParser
 {
@@ -21,6 +19,11 @@ public static class InvoiceFileParser
     /// Returns only the first expense of each expense column.
     /// Expenses with no column index are always included.
     /// </summary>
+    /// <remarks>
+    /// The first expense seen for each column index is kept across every call that shares the same
+    /// seenColumns set. HashSet.Add returns false for a column already present. ToList runs the filter
+    /// once, so the set is updated now and not again on each later enumeration.
+    /// </remarks>
     public static IReadOnlyList<ParsedExpense> FirstOfEachExpense(
         IReadOnlyList<ParsedExpense> columnExpenses,
         HashSet<int> seenColumns)
@@ -559,25 +562,25 @@ public static class InvoiceFileParser
         DateTime dateTime = DateTime.SpecifyKind(DateTime.Now.Date, DateTimeKind.Unspecified);
         if (index is { } columnIndex)
         {
-            string timeZoneString = csv.GetField(columnIndex);
+            string dateString = csv.GetField(columnIndex);
             bool parsedWithFormat = false;
             if (!string.IsNullOrWhiteSpace(ediInvoiceConfiguration.DateFormat) &&
                 DateTime.TryParseExact(
-                    timeZoneString,
+                    dateString,
                     ediInvoiceConfiguration.DateFormat,
                     CultureInfo.InvariantCulture,
                     DateTimeStyles.None,
-                    out DateTime invoiceDate1))
+                    out DateTime exactDate))
             {
                 parsedWithFormat = true;
                 // Check if we want UTC or local time
                 if (ediInvoiceConfiguration.IsUtc)
                 {
-                    dateTime = DateTime.SpecifyKind(invoiceDate1, DateTimeKind.Utc);
+                    dateTime = DateTime.SpecifyKind(exactDate, DateTimeKind.Utc);
                 }
                 else
                 {
-                    dateTime = invoiceDate1;
+                    dateTime = exactDate;
                 }
             }
             else
@@ -585,16 +588,16 @@ public static class InvoiceFileParser
                 // The fallback parse passes no format provider, so the current culture decides how
                 // ambiguous values such as day/month order are read. A value carrying an offset
                 // comes back as Local kind, and one without comes back as Unspecified.
-                if (DateTime.TryParse(timeZoneString, out DateTime invoiceDate))
+                if (DateTime.TryParse(dateString, out DateTime parsedDate))
                 {
                     // Check if we want UTC or local time
                     if (ediInvoiceConfiguration.IsUtc)
                     {
-                        dateTime = DateTime.SpecifyKind(invoiceDate, DateTimeKind.Utc);
+                        dateTime = DateTime.SpecifyKind(parsedDate, DateTimeKind.Utc);
                     }
                     else
                     {
-                        dateTime = invoiceDate;
+                        dateTime = parsedDate;
                     }
                 }
             }
@@ -610,7 +613,7 @@ public static class InvoiceFileParser
                     // becomes midnight -05:00 on the same day. Converting it would give 19:00 on
                     // the previous day.
                     if (dateTime.Kind == DateTimeKind.Unspecified || !HasTimePart(
-                            timeZoneString,
+                            dateString,
                             ediInvoiceConfiguration.DateFormat,
                             parsedWithFormat,
                             dateTime))
