@@ -1,5 +1,5 @@
 // Stand-in for PhotinoX's app settings (PhotinoX is not served here). Only the properties that
-// 001_MicrosoftExtensionsConfiguration's GeneratedConfigBinder sets, bound from the "PhotinoX"
+// the generated GeneratedConfigBinder sets, bound from the "PhotinoX"
 // configuration section.
 namespace PhotinoX.App;
 
