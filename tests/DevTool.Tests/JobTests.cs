@@ -98,7 +98,7 @@ public class JobTests : ToolContext
         Assert.Equal("acme-v1", Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(path))["Key"]!.ToString());
 
         Click(app, "button", "Validate with this config");
-        Assert.Equal((AppTabs.Validate, "sample.csv", File.ReadAllText(path)), (State.ActiveTab, State.FileName, State.ConfigJson));
+        app.WaitForAssertion(() => Assert.Equal((AppTabs.Validate, "sample.csv", File.ReadAllText(path)), (State.ActiveTab, State.FileName, State.ConfigJson)));
         Assert.Equal(File.ReadAllText(path), app.Find("textarea").GetAttribute("value"));
     }
 
